@@ -51,7 +51,7 @@ static class Apoio
     public static (Thread, JanelaVox) Abrir(string perfil, string token)
     {
         var antes = Application.OpenForms.OfType<JanelaVox>().ToList();
-        var fio = new Thread(() => Chamar("Main", (object)new[] { "--perfil", perfil, "--token-arquivo", Arquivo(token) }));
+        var fio = new Thread(() => Chamar("Main", (object)new[] { "--perfil", perfil, "--token-arquivo", Arquivo(token) })) { IsBackground = true };
         fio.Start();
         JanelaVox? janela = null;
         Assert.True(Esperar(() => (janela = Application.OpenForms.OfType<JanelaVox>().Except(antes).FirstOrDefault()) is { IsHandleCreated: true }));
