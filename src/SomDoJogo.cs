@@ -158,29 +158,44 @@ internal sealed class SomDoJogo : IDisposable
         Porta = ((IPEndPoint)ouvinte.LocalEndpoint).Port;
         _ = Task.Run(AceitarAsync);
 
-        var cli = await Wasapi.AtivarParaProcesso(pid, excluir);
-        // Requests 16-bit stereo at 48 kHz: block align is 2 channels × 2 bytes = 4, and the
-        // average is 48000 × 4 = 192000 bytes per second; AUTOCONVERTPCM lets the engine convert
-        // to this format.
-        var fmt = new Wasapi.WaveFormatEx
+        Wasapi.IAudioClient? cli = null;
+        Wasapi.IAudioCaptureClient? cap = null;
+        AutoResetEvent? evento = null;
+        try
         {
-            wFormatTag = 1, nChannels = 2, nSamplesPerSec = 48000,
-            nAvgBytesPerSec = 48000 * 4, nBlockAlign = 4, wBitsPerSample = 16, cbSize = 0
-        };
-        IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf<Wasapi.WaveFormatEx>());
-        Marshal.StructureToPtr(fmt, p, false);
-        // Uses shared mode (0) with a 2,000,000 × 100 ns = 200 ms buffer; event-callback mode
-        // needs SetEventHandle before Start.
-        int hr = cli.Initialize(0, Wasapi.STREAMFLAGS_LOOPBACK | Wasapi.STREAMFLAGS_SRC_DEFAULT_QUALITY
-                                   | Wasapi.STREAMFLAGS_EVENTCALLBACK | Wasapi.STREAMFLAGS_AUTOCONVERTPCM,
-                                2_000_000, 0, p, IntPtr.Zero);
-        Marshal.FreeHGlobal(p);
-        if (hr < 0) throw new Exception($"O Windows recusou a captura do som do jogo (0x{hr:X8}).");
-        var evento = new AutoResetEvent(false);
-        Marshal.ThrowExceptionForHR(cli.SetEventHandle(evento.SafeWaitHandle.DangerousGetHandle()));
-        Marshal.ThrowExceptionForHR(cli.GetService(Wasapi.IID_IAudioCaptureClient, out var svc));
-        var cap = (Wasapi.IAudioCaptureClient)svc;
-        Marshal.ThrowExceptionForHR(cli.Start());
+            cli = await Wasapi.AtivarParaProcesso(pid, excluir);
+            // Requests 16-bit stereo at 48 kHz: block align is 2 channels × 2 bytes = 4, and the
+            // average is 48000 × 4 = 192000 bytes per second; AUTOCONVERTPCM lets the engine convert
+            // to this format.
+            var fmt = new Wasapi.WaveFormatEx
+            {
+                wFormatTag = 1, nChannels = 2, nSamplesPerSec = 48000,
+                nAvgBytesPerSec = 48000 * 4, nBlockAlign = 4, wBitsPerSample = 16, cbSize = 0
+            };
+            IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf<Wasapi.WaveFormatEx>());
+            Marshal.StructureToPtr(fmt, p, false);
+            // Uses shared mode (0) with a 2,000,000 × 100 ns = 200 ms buffer; event-callback mode
+            // needs SetEventHandle before Start.
+            int hr = cli.Initialize(0, Wasapi.STREAMFLAGS_LOOPBACK | Wasapi.STREAMFLAGS_SRC_DEFAULT_QUALITY
+                                       | Wasapi.STREAMFLAGS_EVENTCALLBACK | Wasapi.STREAMFLAGS_AUTOCONVERTPCM,
+                                    2_000_000, 0, p, IntPtr.Zero);
+            Marshal.FreeHGlobal(p);
+            if (hr < 0) throw new Exception($"O Windows recusou a captura do som do jogo (0x{hr:X8}).");
+            evento = new AutoResetEvent(false);
+            Marshal.ThrowExceptionForHR(cli.SetEventHandle(evento.SafeWaitHandle.DangerousGetHandle()));
+            Marshal.ThrowExceptionForHR(cli.GetService(Wasapi.IID_IAudioCaptureClient, out var svc));
+            cap = (Wasapi.IAudioCaptureClient)svc;
+            Marshal.ThrowExceptionForHR(cli.Start());
+        }
+        catch
+        {
+            // A refused or failed setup releases what it got and stops the listener it started.
+            if (cap != null) Marshal.ReleaseComObject(cap);
+            if (cli != null) Marshal.ReleaseComObject(cli);
+            evento?.Dispose();
+            Parar();
+            throw;
+        }
         // From here the thread owns cli, cap and evento, and releases them when it ends.
         fioCaptura = new Thread(() => LaçoCaptura(cli, cap, evento))
         { IsBackground = true, Name = "4uVox som do jogo" };

@@ -77,14 +77,15 @@ static HRESULT GetActivateResult(Objeto *o, HRESULT *hr, void **ativado)
     return S_OK;
 }
 
-/* IAudioClient::Initialize: the format asked for is the one this stand-in delivers */
+/* IAudioClient::Initialize: the format asked for is the one this stand-in delivers; a SOM_PCM
+   file that cannot be opened is a missing device (AUDCLNT_E_DEVICE_INVALIDATED) */
 static HRESULT Initialize(Objeto *o, int modo, uint32_t flags, int64_t duracao, int64_t periodo,
                           const void *formato, const GUID *sessao)
 {
     Som *s = o->som;
     const char *nome = getenv("SOM_PCM");
     FILE *f = nome && *nome ? fopen(nome, "rb") : NULL;
-    if (!f) return S_OK;
+    if (!f) return nome && *nome ? (HRESULT)0x88890004 : S_OK;
     fseek(f, 0, SEEK_END);
     long n = ftell(f) / 4 * 4;
     rewind(f);

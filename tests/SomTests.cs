@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Xunit;
 using static Vox4u.Tests.Apoio;
@@ -50,6 +51,12 @@ public class SomTests
         // the first connection is closed once the second takes its place
         var resto = new byte[65536];
         Assert.True(Esperar(() => primeiro.Read(resto, 0, resto.Length) == 0));
+
+        // a capture the system refuses leaves no listener behind
+        Environment.SetEnvironmentVariable("SOM_PCM", "/nenhum/som.raw");
+        try { Assert.Contains("0x88890004", (await Assert.ThrowsAsync<Exception>(() => som.Iniciar(Process.GetCurrentProcess().Id))).Message); }
+        finally { Environment.SetEnvironmentVariable("SOM_PCM", null); }
+        Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", som.Porta));
     }
 
     [Fact]
