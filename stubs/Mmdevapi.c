@@ -84,8 +84,9 @@ static HRESULT Initialize(Objeto *o, int modo, uint32_t flags, int64_t duracao, 
 {
     Som *s = o->som;
     const char *nome = getenv("SOM_PCM");
-    FILE *f = nome && *nome ? fopen(nome, "rb") : NULL;
-    if (!f) return nome && *nome ? (HRESULT)0x88890004 : S_OK;
+    if (!nome || !*nome) return S_OK;
+    FILE *f = fopen(nome, "rb");
+    if (!f) return (HRESULT)0x88890004;
     fseek(f, 0, SEEK_END);
     long n = ftell(f) / 4 * 4;
     rewind(f);
