@@ -169,8 +169,8 @@ internal sealed class SomDoJogo : IDisposable
             // to this format.
             var fmt = new Wasapi.WaveFormatEx
             {
-                wFormatTag = 1, nChannels = 2, nSamplesPerSec = 48000,
-                nAvgBytesPerSec = 48000 * 4, nBlockAlign = 4, wBitsPerSample = 16, cbSize = 0
+                wFormatTag = 1, nChannels = CANAIS, nSamplesPerSec = TAXA,
+                nAvgBytesPerSec = TAXA * 4, nBlockAlign = 4, wBitsPerSample = 16, cbSize = 0
             };
             IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf<Wasapi.WaveFormatEx>());
             Marshal.StructureToPtr(fmt, p, false);
@@ -220,7 +220,7 @@ internal sealed class SomDoJogo : IDisposable
                     if (cap.GetBuffer(out IntPtr data, out uint f, out uint flags, out _, out _) < 0) break;
                     // Frames become bytes in the requested format, 2 channels × 2 bytes each; e.g.
                     // 480 frames = 1920 bytes.
-                    int bytes = (int)f * 2 * 2;
+                    int bytes = (int)f * CANAIS * 2;
                     if (n + bytes > acum.Length) Array.Resize(ref acum, n + bytes);
                     // Silent packets are written as zeros, keeping the stream's timing intact.
                     if ((flags & Wasapi.BUFFERFLAGS_SILENT) != 0) Array.Clear(acum, n, bytes);
